@@ -389,8 +389,8 @@ namespace BraveTor {
         }
         private static bool IsUnder(string child, string parent) {
             if (string.IsNullOrEmpty(child) || string.IsNullOrEmpty(parent)) return false;
-            // The parent gets a trailing '\' so C:\ab is not counted as under C:\a.
-            string p = NormalizePath(parent).TrimEnd('\\', '/') + "\\";
+            // The parent gets a trailing separator so C:\ab is not counted as under C:\a.
+            string p = NormalizePath(parent).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
             string c = NormalizePath(child).TrimEnd('\\', '/');
             return c.StartsWith(p, StringComparison.OrdinalIgnoreCase);
         }
@@ -512,7 +512,7 @@ namespace BraveTor {
                         // Each known path is turned into a root-relative name. With root C:\D,
                         // C:\D\config.json becomes "config.json" and C:\D\data becomes "data".
                         // Paths outside root are dropped.
-                        string rp = Path.GetFullPath(root).TrimEnd('\\') + "\\";
+                        string rp = Path.GetFullPath(root).TrimEnd('\\') + Path.DirectorySeparatorChar;
                         if (full.StartsWith(rp, StringComparison.OrdinalIgnoreCase)) cand.Add(full.Substring(rp.Length));
                     } catch { }
                 }
