@@ -124,6 +124,8 @@ namespace BraveTor.Tests {
       Assert.True(ShellSettings.CloseToTray);
       var form = Open();
       try {
+        // The startup thread has ended before the form is disposed below.
+        TestEnv.Until(() => form.Status.Text != Connecting);
         Assert.True(form.CloseToTrayItem.Checked);
         form.Close();
         Assert.False(form.IsDisposed);

@@ -90,13 +90,14 @@ namespace BraveTor.Tests {
   /// <summary>An engine on the port: answers /api/health with Health() and records each request.</summary>
   sealed class Engine : IDisposable {
     readonly HttpListener _listener = new HttpListener();
+    readonly Thread _thread;
     public readonly List<string> Requests = new List<string>();
     public Func<string> Health = () => "{\"ok\":true}";
 
     public Engine(int port) {
       _listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
       _listener.Start();
-      var t = new Thread(delegate () {
+      _thread = new Thread(delegate () {
         while (_listener.IsListening) {
           try {
             var c = _listener.GetContext();
@@ -107,12 +108,19 @@ namespace BraveTor.Tests {
           } catch { }
         }
       });
-      t.IsBackground = true;
-      t.Start();
+      _thread.IsBackground = true;
+      _thread.Start();
     }
 
     public bool Got(string request) { lock (Requests) return Requests.Contains(request); }
 
-    public void Dispose() { _listener.Close(); }
+    /// <summary>Under Mono, Close alone leaves the thread blocked in GetContext, and a thread still
+    /// running when the test domain unloads crashes the test host: Stop releases it, and the
+    /// listener's thread has ended before Dispose returns.</summary>
+    public void Dispose() {
+      _listener.Stop();
+      _listener.Close();
+      _thread.Join(5000);
+    }
   }
 }
