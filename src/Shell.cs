@@ -123,7 +123,7 @@ namespace BraveTor {
 
     private static void KillZombie(int pid, double ageSec, string reason) {
       Program.LogInfo("ENSURE: 清理僵尸 pid=" + pid + " 存活=" + ageSec.ToString("F0") + "s 原因=" + reason);
-      try { Process.GetProcessById(pid).Kill(); }
+      try { using (var p = Process.GetProcessById(pid)) p.Kill(); }
       catch (Exception e) { Program.LogInfo("ENSURE: 清理僵尸失败 pid=" + pid + " :: " + e.GetType().Name + " " + e.Message); }
     }
 
@@ -165,7 +165,7 @@ namespace BraveTor {
       Program.LogInfo("ENSURE: 用户确认清理端口占用 pid=" + info.Pid +
         " name=" + (info.Name == null ? "?" : info.Name) + " path=" +
         (info.Path == null ? "?" : info.Path) + " 原因=用户确认清理");
-      try { Process.GetProcessById(info.Pid).Kill(); }
+      try { using (var p = Process.GetProcessById(info.Pid)) p.Kill(); }
       catch (Exception e) { Program.LogInfo("ENSURE: 用户确认清理失败 pid=" + info.Pid + " :: " + e.GetType().Name + " " + e.Message); return false; }
       // Up to 2s for the port to clear; the conflict record is dropped only when it is actually
       // freed.
@@ -194,7 +194,7 @@ namespace BraveTor {
         return false;
       }
       Program.LogInfo("BRIDGE: 用户停止后端 pid=" + pid + " name=" + name + " path=" + path);
-      try { Process.GetProcessById(pid).Kill(); stoppedPid = pid; }
+      try { using (var p = Process.GetProcessById(pid)) p.Kill(); stoppedPid = pid; }
       catch (Exception e) { error = "停止后端失败：" + e.Message;
         Program.LogInfo("BRIDGE: 停止后端失败 pid=" + pid + " :: " + e.GetType().Name + " " + e.Message); return false; }
       return true;
@@ -454,12 +454,13 @@ namespace BraveTor {
           p.WaitForExit(3000);
           foreach (var line in outp.Split('\n')) {
             var t = line.Trim();
-            // A line counts only if it holds ":" plus the port and is in LISTENING state, so
-            // client connections to the service never report a pid; the last column of netstat
-            // -ano output is the owning pid.
+            // A line counts only if it is in LISTENING state and its local address (second column)
+            // ends with ":" plus the port, so client connections to the service and longer ports
+            // that start with the same digits never report a pid; the last column of netstat -ano
+            // output is the owning pid.
             if (t.Contains(":" + port) && t.Contains("LISTENING")) {
               var segs = t.Split(new char[]{' '}, StringSplitOptions.RemoveEmptyEntries);
-              if (segs.Length >= 5) {
+              if (segs.Length >= 5 && segs[1].EndsWith(":" + port)) {
                 int pid;
                 if (int.TryParse(segs[segs.Length-1], out pid)) return pid;
               }
