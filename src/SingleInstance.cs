@@ -224,9 +224,9 @@ namespace BraveTor
         /* 先 RESTORE 还原最小化，再 SHOW 唤回隐藏态，最后前置 */
         try { if (IsIconic(h)) ShowWindow(h, SW_RESTORE); } catch { }
         try { ShowWindow(h, SW_SHOW); } catch { }
-        // Restore is sent again after show so a window that was hidden while minimized also
-        // returns to its normal size.
-        try { ShowWindow(h, SW_RESTORE); } catch { }
+        // Restore is sent again after show while the window is still minimized, so a window that
+        // was hidden while minimized also comes back, and a maximized window stays maximized.
+        try { if (IsIconic(h)) ShowWindow(h, SW_RESTORE); } catch { }
         try { BringWindowToTop(h); } catch { }
         bool ok = false;
         try { ok = SetForegroundWindow(h); } catch { }
@@ -341,6 +341,10 @@ namespace BraveTor
                 }
                 catch
                 {
+                }
+                finally
+                {
+                    p.Dispose();
                 }
             }
         }
