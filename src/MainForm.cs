@@ -61,12 +61,20 @@ namespace BraveTor {
     protected override void OnLoad(EventArgs e) {
       var s = WindowStateStore.Load();
       if (s != null && s.HasSaved) {
-        if (s.W > 0 && s.H > 0) ClientSize = new Size(s.W, s.H);
+        if (s.W > 0 && s.H > 0) Size = new Size(s.W, s.H);
         Location = new Point(s.X, s.Y);
         if (s.Maximized) WindowState = FormWindowState.Maximized;
       }
       base.OnLoad(e);
       StartBackend();
+    }
+
+    /// <summary>最小化前是否为最大化：唤醒时还原回最大化，关闭时记为最大化。</summary>
+    internal bool WasMaximized;
+
+    protected override void OnResize(EventArgs e) {
+      if (WindowState != FormWindowState.Minimized) WasMaximized = WindowState == FormWindowState.Maximized;
+      base.OnResize(e);
     }
 
     /// <summary>后台线程拉起/attach 引擎，迁移中每 500ms 刷新进度，结束后回到 UI 线程显示结果。</summary>
@@ -150,7 +158,7 @@ namespace BraveTor {
 
     private void ShowMainWindow() {
       Show();
-      if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
+      if (WindowState == FormWindowState.Minimized) WindowState = WasMaximized ? FormWindowState.Maximized : FormWindowState.Normal;
       Activate();
     }
 

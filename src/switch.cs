@@ -97,14 +97,15 @@ namespace BraveTor {
         /// <summary>最大化/最小化/不可见时改用 RestoreBounds 作为恢复尺寸与位置。</summary>
         public static void Save(MainForm f) {
             try {
-                bool isMax = f.WindowState == FormWindowState.Maximized;
+                // A window minimized from maximized still counts as maximized.
+                bool isMax = f.WindowState == FormWindowState.Maximized || (f.WindowState == FormWindowState.Minimized && f.WasMaximized);
                 // A hidden form is handled like a minimized one and saved from RestoreBounds.
                 bool isMin = f.WindowState == FormWindowState.Minimized || !f.Visible;
-                bool skip = isMax || isMin;  // 最大化/最小化时 ClientSize 不代表实际恢复尺寸，跳过普通尺寸字段的更新
-                // In the normal state W/H are the client size while X/Y are the outer window
-                // position.
-                int w = skip ? f.RestoreBounds.Width : f.ClientSize.Width;
-                int h = skip ? f.RestoreBounds.Height : f.ClientSize.Height;
+                bool skip = isMax || isMin;  // 最大化/最小化时当前尺寸不代表实际恢复尺寸，跳过普通尺寸字段的更新
+                // W/H are the outer window size and X/Y its outer position, as RestoreBounds gives
+                // them.
+                int w = skip ? f.RestoreBounds.Width : f.Width;
+                int h = skip ? f.RestoreBounds.Height : f.Height;
                 int x = skip ? f.RestoreBounds.X : f.Left;
                 int y = skip ? f.RestoreBounds.Y : f.Top;
                 // The hand-built JSON holds only integers and a boolean, so no escaping is needed.
