@@ -113,7 +113,7 @@ namespace BraveTor {
       } catch { return false; }
     }
 
-    /// <summary>S1-2：启动中 vs 僵尸的判定依据——占用者进程存活时间（秒）；进程已没了/拿不到 → -1。</summary>
+    /// <summary>启动中 vs 僵尸的判定依据——占用者进程存活时间（秒）；进程已没了/拿不到 → -1。</summary>
     private static double ProcessAgeSec(int pid) {
       // Returns -1 when the process is gone or its start time cannot be read; callers treat -1 as
       // "do not kill".
@@ -270,7 +270,7 @@ namespace BraveTor {
                                  " 占用，GalviVan 无法启动后端（pid=" + owner + "）";
               return false;
             }
-            // S1-2：启动中 vs 僵尸——只有「进程给够时间仍不出 health」才杀
+            // 启动中 vs 僵尸——只有「进程给够时间仍不出 health」才杀
             double ageSec = ProcessAgeSec(owner);
             if (ageSec < 0) {
               Program.LogInfo("ENSURE: 无法读取占用者存活时间（" + desc + "）→ 保守起见不杀");

@@ -51,10 +51,10 @@ namespace BraveTor {
         }
     }
 
-    // P3-UX-D5M3-B2 · 窗口状态记忆（仅本机显示偏好，不进账户配置）
+    // 窗口状态记忆（仅本机显示偏好，不进账户配置）
     //   存程序目录 window.json：{W,H,X,Y,Maximized}。
     internal static class WindowStateStore {
-        // v4-3：preview 版本独立文件名，避免与生产版写同一份导致显示偏好相互覆盖
+        // preview 版本独立文件名，避免与生产版写同一份导致显示偏好相互覆盖
         private static string FilePath {
             get {
                 string baseDir = AppDomain.CurrentDomain.BaseDirectory;
@@ -140,7 +140,7 @@ namespace BraveTor {
         }
     }
 
-    /// <summary>P2-A5M3-1：窗体级快捷键（F5 / Ctrl+R 刷新）</summary>
+    /// <summary>窗体级快捷键（F5 / Ctrl+R 刷新）</summary>
     public class HotKeyFilter : IMessageFilter {
         private const int WM_KEYDOWN = 0x0100;
         private const int VK_F5 = 0x74, VK_R = 0x52;
@@ -164,7 +164,7 @@ namespace BraveTor {
     }
 }
 
-/// <summary>⑦ 代码完整性校验：启动期比对 manifest（清单自身由硬编码哈希锚定），伪造即拒</summary>
+/// <summary>代码完整性校验：启动期比对 manifest（清单自身由硬编码哈希锚定），伪造即拒</summary>
 internal static class PackGate {
     /// <summary>计算文件 SHA-256（十六进制小写）。</summary>
     private static string Sha256Hex(string path) {
@@ -177,7 +177,7 @@ internal static class PackGate {
         }
     }
 
-    /// <summary>P0-date-chain-unify：data 文件（closed/pro/_secretkey.jsc、closed/pro/_secretdata.jsc）是运行时可编辑的
+    /// <summary>data 文件（closed/pro/_secretkey.jsc、closed/pro/_secretdata.jsc）是运行时可编辑的
     /// 秘密/服务端数据，随日期等更新必然改变 SHA，不能与代码包同档硬拦截。
     /// 这类文件失配时降级（记录后照常运行），非 data 文件失配/丢失仍硬拦截。
     /// 说明：manifest.json 本身由硬编码 SHA 锚定，仍是全闸门主信任根。</summary>
@@ -296,7 +296,7 @@ namespace BraveTor {
             return null;
         }
 
-        /// <summary>P1-path-dirty · 规范化路径，剥离 \\?\ \\.\ 前缀防止双前缀串根</summary>
+        /// <summary>规范化路径，剥离 \\?\ \\.\ 前缀防止双前缀串根</summary>
         private static string NormalizePath(string p) {
             if (string.IsNullOrEmpty(p)) return p;
             try {
@@ -371,7 +371,7 @@ namespace BraveTor {
             return t;
         }
 
-        /// <summary>P1-path-dirty · 根路径清洗：若候选位于程序目录内（污染信号），
+        /// <summary>根路径清洗：若候选位于程序目录内（污染信号），
         /// 判定为 env/配置污染，回退到 CodeDir() 并写日志；在程序树外时返回规范化后的原值。
         /// 数据文件夹（如 LOCALAPPDATA\GalviVanData）不在程序目录 → 原值返回。</summary>
         private static string SanitizeRoot(string candidate, string source) {
@@ -395,7 +395,7 @@ namespace BraveTor {
             string c = NormalizePath(child).TrimEnd('\\', '/');
             return c.StartsWith(p, StringComparison.OrdinalIgnoreCase);
         }
-        /// <summary>P1-path-dirty · 自嵌套守卫：a 与 b 相等或任一为另一目录子目录即为自嵌套</summary>
+        /// <summary>自嵌套守卫：a 与 b 相等或任一为另一目录子目录即为自嵌套</summary>
         private static bool IsSelfNested(string a, string b) {
             if (string.IsNullOrEmpty(a) || string.IsNullOrEmpty(b)) return false;
             string na = NormalizePath(a).TrimEnd('\\', '/');
@@ -451,9 +451,9 @@ namespace BraveTor {
                 // In the portable layout the root is the code directory, so neither migration nor
                 // seeding runs.
                 if (string.Equals(Path.GetFullPath(root), Path.GetFullPath(CodeDir()), StringComparison.OrdinalIgnoreCase)) return; // 便携：根=代码目录，无需种子
-                // v4-3：先把旧 v3 数据目录里存在的文件安全复制进新根（同名不覆盖、旧源保留）
+                // 先把旧 v3 数据目录里存在的文件安全复制进新根（同名不覆盖、旧源保留）
                 MigrateLegacyIfNeeded(root);
-                // v4-3b：旧版「雷影」子目录在 CodeDir() 下，迁移到 DataRoot\雷影
+                // 旧版「雷影」子目录在 CodeDir() 下，迁移到 DataRoot\雷影
                 MigrateLyRootIfNeeded(root);
                 string stamp = Path.Combine(root, ".seeded");
                 // The stamp is not written here; only its presence is checked. Seeding repeats
@@ -475,13 +475,13 @@ namespace BraveTor {
             } catch { }   // 种子失败不阻塞启动，UI 自检提示
         }
 
-        /// <summary>v4-3b · 把旧 CodeDir()\雷影 下的产物复制进 <Root>\雷影
+        /// <summary>把旧 CodeDir()\雷影 下的产物复制进 <Root>\雷影
         /// （不删源；源不存在或新位置已存在则跳过；自嵌套时跳过）。</summary>
         private static void MigrateLyRootIfNeeded(string root) {
             try {
                 string legacyLy = Path.Combine(CodeDir(), "雷影");
                 string newLy    = Path.Combine(root, "雷影");
-                // P1-path-dirty · 自嵌套守卫：src 与 dst 指同一树时跳过
+                // 自嵌套守卫：src 与 dst 指同一树时跳过
                 if (IsSelfNested(Path.GetFullPath(legacyLy), Path.GetFullPath(newLy))) {
                     Program.LogInfo("[migrate-ly] 检测到自嵌套（src/dst 互相包含或相等），已跳过迁移 src=" + legacyLy + " dst=" + newLy);
                     return;
@@ -494,7 +494,7 @@ namespace BraveTor {
             } catch { }
         }
 
-        /// <summary>v4-3 · 旧 v3 数据目录=LOCALAPPDATA\GalviVan，新默认=LOCALAPPDATA\GalviVanData。
+        /// <summary>旧 v3 数据目录=LOCALAPPDATA\GalviVan，新默认=LOCALAPPDATA\GalviVanData。
         /// 逐项复制进新根：同名不覆盖，只复制不删源，旧目录不存在则跳过；结果记 migrate-legacy.log。</summary>
         private static void MigrateLegacyIfNeeded(string root) {
             try {
@@ -581,7 +581,7 @@ namespace BraveTor {
             return new int[]{copied, skipped, failed};
         }
         private static void CopyDir(string src, string dst) {
-            // P1-path-dirty · 自嵌套守卫：src 与 dst 互相包含或相等 → 跳过
+            // 自嵌套守卫：src 与 dst 互相包含或相等 → 跳过
             try {
                 if (IsSelfNested(src, dst)) {
                     Program.LogInfo("[copydir] 源与目标互相包含（或相等），已跳过：" + NormalizePath(dst));
