@@ -27,8 +27,8 @@ namespace BraveTor {
           var obj = ser.Deserialize<Dictionary<string, object>>(File.ReadAllText(cfg));
           object v;
           if (obj != null && obj.TryGetValue("port", out v) && v != null) {
-            // A value that is not numeric leaves p at 0 because TryParse failed; line 36 then
-            // restores the default.
+            // A value that is not numeric leaves p at 0 because TryParse failed; the check below
+            // then restores the default.
             int.TryParse(Convert.ToString(v), out p);
           }
         }
@@ -62,14 +62,14 @@ namespace BraveTor {
           // "Migrating" is detected by finding the quoted key anywhere in the health body, and
           // then files/total are read as bare digits.
           if (body.IndexOf("\"migrating\"", StringComparison.Ordinal) < 0) return false;
-          files = _readInt(body, "\"files\":");
-          total = _readInt(body, "\"total\":");
+          files = ReadInt(body, "\"files\":");
+          total = ReadInt(body, "\"total\":");
           return true;
         }
       } catch { return false; }
     }
 
-    private static int _readInt(string body, string key) {
+    private static int ReadInt(string body, string key) {
       try {
         int i = body.IndexOf(key, StringComparison.Ordinal);
         if (i < 0) return 0;
@@ -188,9 +188,9 @@ namespace BraveTor {
       if (pid <= 0) return true;
       string desc, name, path;
       if (!IsOwnProductProcess(pid, out desc, out name, out path)) {
-        string showPath = string.IsNullOrEmpty(name) ? desc : name;
+        string showName = string.IsNullOrEmpty(name) ? desc : name;
         Program.LogInfo("BRIDGE: 拒绝停止端口占用者 " + desc + "（非本产品）");
-        error = "端口 " + port + " 被非本产品进程 " + showPath + " 占用，未执行停止";
+        error = "端口 " + port + " 被非本产品进程 " + showName + " 占用，未执行停止";
         return false;
       }
       Program.LogInfo("BRIDGE: 用户停止后端 pid=" + pid + " name=" + name + " path=" + path);
@@ -327,11 +327,11 @@ namespace BraveTor {
             }
           }
           // 发布包完整性校验（失败=拒绝拉起）
-          string pgHash; int pgOk;
+          string pgErr; int pgBad;
           // The package check runs only once the port is free or reclaimed, and a failure blocks
           // every launch attempt.
-          if (!PackGate.Verify(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\'), out pgHash, out pgOk)) {
-            LastBackendError = "发布包完整性校验失败（" + pgHash + " · 异常项 " + pgOk + "）→ 已拒绝拉起引擎";
+          if (!PackGate.Verify(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\'), out pgErr, out pgBad)) {
+            LastBackendError = "发布包完整性校验失败（" + pgErr + " · 异常项 " + pgBad + "）→ 已拒绝拉起引擎";
             Program.LogInfo("PACKGATE: " + LastBackendError);
             return false;
           }

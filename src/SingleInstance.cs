@@ -175,11 +175,11 @@ namespace BraveTor
             // b is compared to a, so the larger area sorts first.
             int c = ib.CompareTo(ia);
             if (c != 0) return c;
-            // With equal area, a visible window sorts before a hidden one because the arguments
-            // are swapped here too.
-            bool va = IsWindowVisible(b) ? true : false;
-            bool vb = IsWindowVisible(a) ? true : false;
-            return va.CompareTo(vb);
+            // With equal area, a visible window sorts before a hidden one because b is compared
+            // to a here too.
+            bool vb = IsWindowVisible(b);
+            bool va = IsWindowVisible(a);
+            return vb.CompareTo(va);
         });
         return cand;
     }
@@ -384,7 +384,7 @@ namespace BraveTor
             }
             if (IsShown(h))
             {
-                if (log != null) log("[single] 已唤醒既有实例窗口 hwnd=" + h + " pid=" + pidList + " ok=" + true + " via=ipc");
+                if (log != null) log("[single] 已唤醒既有实例窗口 hwnd=" + h + " pid=" + pidList + " ok=True via=ipc");
                 return true;
             }
             // Direct Win32 wake runs only when the message did not make the window visible.
@@ -393,7 +393,7 @@ namespace BraveTor
             // candidate is tried on failure.
             if (IsShown(h))
             {
-                if (log != null) log("[single] 已唤醒既有实例窗口 hwnd=" + h + " pid=" + pidList + " ok=" + true + " via=win32");
+                if (log != null) log("[single] 已唤醒既有实例窗口 hwnd=" + h + " pid=" + pidList + " ok=True via=win32");
                 return true;
             }
             if (log != null) log("[single] 候选唤醒失败 hwnd=" + h + " poke=" + pokeOk + " win32=" + winOk);

@@ -135,9 +135,6 @@ namespace BraveTor {
             using (var br = new SolidBrush(bg)) pevent.Graphics.FillRectangle(br, ClientRectangle);
             TextRenderer.DrawText(pevent.Graphics, Text, Font, ClientRectangle, ForeColor, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         }
-        protected override void OnClick(EventArgs e) {
-            base.OnClick(e);
-        }
     }
 
     /// <summary>窗体级快捷键（F5 / Ctrl+R 刷新）</summary>
@@ -273,7 +270,7 @@ namespace BraveTor {
             foreach (var c in candidates) {
                 // The first existing candidate wins, in order: beside the exe, one level up, two
                 // levels up.
-                try { if (File.Exists(c)) { string abs = Path.GetFullPath(c); return abs; } } catch { }
+                try { if (File.Exists(c)) return Path.GetFullPath(c); } catch { }
             }
             // Recorded only when no candidate exists, for diagnostics.
             LastNodeExeCandidates = string.Join(" | ", candidates);
